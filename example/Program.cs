@@ -43,8 +43,7 @@ public static class Program
             {
                 case "press":
                     Input.KeysDown.Add(Key(value));
-                    Input.HeldKeys.Add(Key(value));
-                    break;
+                    goto case "hold";
                 case "hold": Input.HeldKeys.Add(Key(value)); break;
                 case "scroll": UnityEngine.InputSystem.Mouse.current.scroll.Value = new Vector2(0f, Number(value)); break;
                 case "wheel": Input.mouseScrollDelta = new Vector2(0f, Number(value)); break;
@@ -69,7 +68,7 @@ public static class Program
     /// <summary>
     /// Calls a Unity message method such as Awake or Update, whatever its access, as the engine does.
     /// </summary>
-    private static void SendMessage(object plugin, string method)
+    public static void SendMessage(object plugin, string method)
     {
         plugin.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(plugin, null);
     }

@@ -22,16 +22,8 @@ public class PluginTests
         lock (Gate)
             if (Program.Target == null) Program.Load();
         _target = Program.Target;
-        _target._lockRuntimeCameraTuning.Value = false;
-        _target._defaultDistance.Value = 3f;
-        _target._scrollSensitivity.Value = 1f;
-        _target._keyZoomSpeed.Value = 5f;
-        _target._minDistance.Value = 0.8f;
-        _target._maxDistance.Value = 8f;
-        _target._offsetAdjustSpeed.Value = 1f;
-        _target._currentDistance = 3f;
-        _target._runtimeOffsetX = 0.45f;
-        _target._runtimeOffsetY = 1.55f;
+        // The target's Awake binds its default settings and resets the camera fields again.
+        Program.SendMessage(_target, "Awake");
     }
 
     private void AssertCamera(float distance, float offsetX, float offsetY)
